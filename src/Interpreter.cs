@@ -18,7 +18,7 @@ using System.Text.RegularExpressions;
 		[DllImport("kernel32",EntryPoint="OutputDebugString")]
 		public static extern void debug(String message);
 
-		[DllImport(PerlNH)] private static extern long create(IInterpreter interp, bool debug, String filename, String progname, String check, long paperl, ref int exitstatus);
+		[DllImport(PerlNH)] private static extern long create([MarshalAs(UnmanagedType.Interface)] IInterpreter interp, bool debug, String filename, String progname, String check, long paperl, ref int exitstatus);
 		[DllImport(PerlNH)] private static extern void destroy(long perl);
 		[DllImport(PerlNH)] private static extern void eval(long perl, String cmd, out long err);
 		[DllImport(PerlNH)] private static extern long newobj(long perl, String package, long weak, bool mixed);
