@@ -341,7 +341,11 @@ XS(callback)
 	SV *res;
 
 	memset(&r, 0, sizeof r);
-	for (s = sig + 1; *s; s++) {
+	for (s = sig + 1; *s; s++)
+		n += *s != 'x' && *s != 'a';
+	if (items < n)
+		croak("Not enough arguments for PerlNET::%s", callbacks[XSANY.any_i32].name);
+	for (n = 0, s = sig + 1; *s; s++) {
 		SV *sv;
 
 		if (*s == 'x') {
@@ -353,8 +357,6 @@ XS(callback)
 				av_push(av, newSVsv(ST(i++)));
 			sv = sv_2mortal(newRV_noinc((SV *)av));
 		} else {
-			if (i >= items)
-				croak("Not enough arguments for PerlNET::%s", callbacks[XSANY.any_i32].name);
 			sv = ST(i++);
 		}
 		if (*s == 'g')
@@ -521,10 +523,11 @@ void eval(long long perl, const char *cmd, long long *err)
 
 long long newobj(long long perl, const char *package, long long weak, int mixed)
 {
-	HV *hv = newHV();
+	HV *hv;
 	long long e = 0;
 
 	flush();
+	hv = newHV();
 	if (mixed)
 		sv_magicext((SV *)hv, NULL, PERL_MAGIC_ext, &weak_vtbl, (char *)weak, 0);
 	else

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Text;
 using PerlRuntime;
 using Xunit;
@@ -123,14 +122,7 @@ public class DotNetTests {
 
 	[Fact]
 	public void SvdumpPrintsTheDumpOfAValue() {
-		TextWriter stdout = Console.Out;
-		StringWriter dump = new StringWriter();
-		Console.SetOut(dump);
-		try {
-			perl.eval("PerlNET::svdump(42)");
-		} finally {
-			Console.SetOut(stdout);
-		}
-		Assert.Contains("IV  42", dump.ToString());
+		String dump = Perl.Output(() => perl.eval("PerlNET::svdump(42)"));
+		Assert.Contains("IV  42", dump);
 	}
 }

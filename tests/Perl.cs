@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using PerlRuntime;
 
 // The one interpreter that the tests share, running PerlRuntime.Tests.pl.
@@ -22,5 +23,18 @@ static class Perl {
 	// The value of a line of Perl, as SV.ToObject gives it.
 	internal static Object Value(String code) {
 		using (SV sv = Call("value", code)) return null==sv ? null : sv.ToObject();
+	}
+
+	// What the action prints on Console.Out.
+	internal static String Output(Action action) {
+		TextWriter stdout = Console.Out;
+		StringWriter output = new StringWriter();
+		Console.SetOut(output);
+		try {
+			action();
+		} finally {
+			Console.SetOut(stdout);
+		}
+		return output.ToString();
 	}
 }

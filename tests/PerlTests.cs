@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text;
 using PerlRuntime;
 using Xunit;
@@ -161,17 +160,10 @@ public class PerlTests {
 
 	[Fact]
 	public void DumpPrintsTypeFlagsAndValues() {
-		TextWriter stdout = Console.Out;
-		StringWriter dump = new StringWriter();
-		Console.SetOut(dump);
-		try {
-			using (SV sv = Perl.Call("value", "\\'hi'")) sv.Dump();
-		} finally {
-			Console.SetOut(stdout);
-		}
-		Assert.Contains("Type RV", dump.ToString());
-		Assert.Contains("Flags (ROK) 0x00080000", dump.ToString());
-		Assert.Contains("PV  hi", dump.ToString());
-		Assert.Contains("CUR 2", dump.ToString());
+		String dump = Perl.Output(() => { using (SV sv = Perl.Call("value", "\\'hi'")) sv.Dump(); });
+		Assert.Contains("Type RV", dump);
+		Assert.Contains("Flags (ROK) 0x00080000", dump);
+		Assert.Contains("PV  hi", dump);
+		Assert.Contains("CUR 2", dump);
 	}
 }
