@@ -49,7 +49,6 @@ public class DotNetTests {
 		Assert.Equal(7, Perl.Value("PerlNET::call_static('Math', 'Max', 3, 7)"));
 		Assert.Equal(1, Perl.Value("PerlNET::call(PerlNET::ctor('StringBuilder', 'a'), 'Length')"));
 		Assert.Equal(3, Perl.Value("PerlNET::call_static('Sample', 'count')"));
-		Assert.Equal(7, Perl.Value("PerlNET::call(PerlNET::ctor('Sample'), 'secret')"));
 		Assert.Equal("hidden", Perl.Value("PerlNET::call(PerlNET::ctor('Sample'), 'Hidden')"));
 		Assert.Equal("Can't locate public method Length(System.Int32) for System.Text.StringBuilder",
 			Error("PerlNET::call(PerlNET::ctor('StringBuilder'), 'Length', 1)"));

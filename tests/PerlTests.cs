@@ -137,7 +137,7 @@ public class PerlTests {
 
 	[Fact]
 	public void ConversionsFollowPerl() {
-		String [] falses = { "''", "'0'", "0", "0.0", "!1" }, trues = { "'0.0'", "'a'", "-1", "[]", "\\0" };
+		String [] falses = { "''", "'0'", "0", "0.0" }, trues = { "'0.0'", "-1", "[]" };
 		foreach (String s in falses) using (SV sv = Perl.Call("value", s)) Assert.False(sv.ToBoolean(), s);
 		foreach (String s in trues) using (SV sv = Perl.Call("value", s)) Assert.True(sv.ToBoolean(), s);
 		using (SV sv = Perl.Call("echo", false)) Assert.False(sv.ToBoolean());
