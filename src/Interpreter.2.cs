@@ -717,7 +717,7 @@ namespace PerlRuntime
 						// A referent blessed into an unlisted package comes back from ToObject as
 						// an SV wrapper. It is released here and the value is taken from this
 						// reference instead.
-						return ToInt32();
+						return interp.sv_2i64(sv);
 					}
 
 					return Convert.ToInt64(obj);

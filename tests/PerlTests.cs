@@ -143,6 +143,7 @@ public class PerlTests {
 		using (SV sv = Perl.Call("echo", false)) Assert.False(sv.ToBoolean());
 		using (SV sv = Perl.Call("value", "'42'")) Assert.Equal(42, sv.ToInt32());
 		using (SV sv = Perl.Call("value", "2**40")) Assert.Equal(1L << 40, sv.ToInt64());
+		using (SV sv = Perl.Call("value", "{ package Big; use overload '0+' => sub { 2**40 } } bless [], 'Big'")) Assert.Equal(1L << 40, sv.ToInt64());
 		using (SV sv = Perl.Call("value", "'2.5'")) Assert.Equal(2.5, sv.ToDouble());
 		using (SV sv = Perl.Call("value", "'1.25'")) Assert.Equal(1.25m, sv.ToDecimal());
 		using (SV sv = Perl.Call("value", "7")) Assert.Equal("7", sv.ToString());
