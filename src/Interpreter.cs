@@ -450,7 +450,7 @@ using System.Text.RegularExpressions;
 					Object o = sv.ToObject();
 					// Each value is converted to the element type when it is IConvertible. Other
 					// values are stored as they are.
-					if (o is IConvertible) o = Convert.ChangeType(o,tt);
+					if (o is IConvertible) o = convert(tt,o);
 					retv.SetValue(o,pos);
 					// Advances the multi-dimensional index with the last dimension changing
 					// fastest. For dims [2,3] the order is (0,0), (0,1), (0,2), (1,0) and so on,
@@ -690,7 +690,7 @@ using System.Text.RegularExpressions;
 				if (o is System.Collections.ICollection)
 					return ((System.Collections.ICollection)o).Count;
 				int zero = 0;
-				return (int)prop_fetch(o,o.GetType(),"Length",ref e,ref zero);
+				return (int)(prop_fetch(o,o.GetType(),"Length",ref e,ref zero) ?? 0);
 			} catch (Exception ex) {
 				e=(long)GCHandle.ToIntPtr(GCHandle.Alloc(ex));
 				return 0;

@@ -67,6 +67,7 @@ public class DotNetTests {
 	public void EnumValueAndMkarray() {
 		Assert.Equal(DayOfWeek.Friday, Perl.Value("PerlNET::enum_value('System.DayOfWeek', 'Friday')"));
 		Assert.Equal(new int [,] { { 1, 2, 3 }, { 4, 5, 6 } }, Perl.Value("PerlNET::mkarray('System.Int32', [2, 3], 1 .. 5, '6')"));
+		Assert.Equal(new DayOfWeek [] { DayOfWeek.Monday, DayOfWeek.Friday }, Perl.Value("PerlNET::mkarray('System.DayOfWeek', [2], 1, 5)"));
 	}
 
 	[Fact]
