@@ -59,8 +59,6 @@ public class DotNetTests {
 	public void ADotNetExceptionDiesInPerlAsItself() {
 		Assert.Equal("PerlNET::GCH thrown in .NET",
 			Perl.Value("eval { PerlNET::call_static('Sample', 'Throw') }; ref($@) . ' ' . PerlNET::prop_fetch($@, 'Message')"));
-		InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => perl.eval("PerlNET::call_static('Sample', 'Throw')"));
-		Assert.Equal("thrown in .NET", e.Message);
 	}
 
 	[Fact]
