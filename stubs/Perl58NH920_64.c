@@ -1,5 +1,5 @@
 /* Stand-in for the native Perl host Perl58NH920_64, which can't be had. It runs Perl through Debian's
- * libperl and shows .NET views: blocks in the 64-bit Perl 5.8 layout that src/Interpreter.2.cs reads,
+ * libperl and shows .NET views: blocks in the 64-bit Perl 5.8 layout that src/SV.cs reads,
  * each holding a reference to the real SV behind it. ../shared/HOST.md is its contract. */
 #include <EXTERN.h>
 #include <perl.h>
