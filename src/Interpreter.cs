@@ -8,9 +8,9 @@ using System.Text.RegularExpressions;
 
 	[ClassInterface(ClassInterfaceType.None)]
 	public class Interpreter : IInterpreter {
-		private Object globaltypes = new Hashtable();
-		private Object packagetypes = new Hashtable();
-		private Object namespaces = new Hashtable();
+		private Hashtable globaltypes = new Hashtable();
+		private Hashtable packagetypes = new Hashtable();
+		private Hashtable namespaces = new Hashtable();
 		private const String PerlNH = "Perl58NH920_64";
 
 		public bool IsAlive { get { return perl!=0; } }
@@ -373,21 +373,21 @@ using System.Text.RegularExpressions;
 		/// cached per package in packagetypes.
 		/// </summary>
 		private Type GetType(long x, String klass) {
-			Type t = (Type)((Hashtable)globaltypes)[klass];
+			Type t = (Type)globaltypes[klass];
 			if (null!=t) return t;
-			if (!((Hashtable)globaltypes).Contains(klass)) {
+			if (!globaltypes.Contains(klass)) {
 				foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies()) {
 					t = asm.GetType(klass,false,false);
-					if (null!=t) { ((Hashtable)globaltypes)[klass] = t; return t; }
+					if (null!=t) { globaltypes[klass] = t; return t; }
 				}
-				((Hashtable)globaltypes)[klass] = null;
+				globaltypes[klass] = null;
 			}
 			if (-1==klass.IndexOf('.')) {
 				String package = (String)newSV(x);
-				Hashtable pt = (Hashtable)((Hashtable)packagetypes)[package];
+				Hashtable pt = (Hashtable)packagetypes[package];
 				if (null!=pt) { t = (Type)pt[klass]; if (null!=t) return t; }
-				String [] ns = (String [])((Hashtable)namespaces)[package];
-				if (null==ns && !((Hashtable)namespaces).Contains(package)) {
+				String [] ns = (String [])namespaces[package];
+				if (null==ns && !namespaces.Contains(package)) {
 					// Asks the script helper for the package's namespace list. The answer is a
 					// '|'-separated string, such as "System|System.IO", which is split into its
 					// namespaces. An empty answer is not cached, so the helper is asked again on
@@ -399,7 +399,7 @@ using System.Text.RegularExpressions;
 						if (null!=e) throw e;
 						String space = o.ToString();
 						if (null!=space && space.Length>0)
-							((Hashtable)namespaces)[package] = ns = space.Split(new Char [] {'|'});
+							namespaces[package] = ns = space.Split(new Char [] {'|'});
 					} finally {
 						if (null!=o) o.Dispose();
 					}
@@ -412,7 +412,7 @@ using System.Text.RegularExpressions;
 						foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies()) {
 							t = asm.GetType(long_klass,false,false);
 							if (null!=t) {
-								if (null==pt) ((Hashtable)packagetypes)[package] = pt = new Hashtable();
+								if (null==pt) packagetypes[package] = pt = new Hashtable();
 								pt[klass] = t;
 								return t;
 							}
