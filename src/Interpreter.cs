@@ -188,12 +188,12 @@ using System.Text.RegularExpressions;
 			Array retv = Array.CreateInstance(baseType,size);
 
 			ToObject toObject = baseType.IsArray ? null : SV.GetToObjectDelegate(baseType);
-			bool convert = baseType.IsSubclassOf(typeof(Enum));
+			bool isEnum = baseType.IsSubclassOf(typeof(Enum));
 
 			for (int i=0; i<size; i++) {
 				SV sv = (SV)av[i];
 				Object arrayo = baseType.IsArray ? ToArray(baseType,sv.ToObject()) : toObject(sv);
-				if (convert) arrayo = Interpreter.convert(baseType,arrayo);
+				if (isEnum) arrayo = convert(baseType,arrayo);
 				retv.SetValue(arrayo,i);
 			}
 			return retv;
