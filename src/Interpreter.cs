@@ -117,7 +117,7 @@ using System.Text.RegularExpressions;
 				stacktrace = "   at unknown in "+m.Groups[2]+":line "+m.Groups[3];
 			}
 
-		  return new PerlRuntime.PerlException(message,stacktrace);
+			return new PerlException(message,stacktrace);
 		}
 
 		public void eval(String cmd) {
