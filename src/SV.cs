@@ -213,7 +213,7 @@ namespace PerlRuntime
 			get
 			{
 				uint *f = (uint *)(sv + ivsize + 4);
-				return (sv_flags)(*f & 0xffffff00);
+				return (sv_flags)(*f & (uint)~sv_flags.TYPEMASK);
 			}
 
 			set
