@@ -323,8 +323,8 @@ namespace PerlRuntime
 				// The body's first word points to 16 bytes in System.Decimal layout: scale at byte
 				// 2, sign at byte 3, then hi, lo and mid.
 				byte *p = (byte *)(*(long *)any);
-				byte scale = * (byte *)(p + 2);
-				bool sign = (* (byte *)(p + 3)) != 0;
+				byte scale = *(p + 2);
+				bool sign = *(p + 3) != 0;
 				int hi = *(int *)(p + 4);
 				int lo = *(int *)(p + 8);
 				int mid = *(int *)(p + 12);
@@ -344,10 +344,9 @@ namespace PerlRuntime
 				else
 					encoding = Encoding.UTF8;
 
-				byte *s = any;
 				// Exactly CUR bytes are decoded, so no terminating NUL is needed. Strings without
 				// the UTF8 flag use Encoding.Default.
-				return new string((sbyte *)(*(long *)s), 0, CUR, encoding);
+				return new string((sbyte *)(*(long *)any), 0, CUR, encoding);
 			}
 		}
 
@@ -419,8 +418,7 @@ namespace PerlRuntime
 		{
 			try
 			{
-				int small = Convert.ToInt32(iv);
-				return small;
+				return Convert.ToInt32(iv);
 			}
 			catch (OverflowException)
 			{
@@ -432,8 +430,7 @@ namespace PerlRuntime
 		{
 			try
 			{
-				uint small = Convert.ToUInt32(uv);
-				return small;
+				return Convert.ToUInt32(uv);
 			}
 			catch (OverflowException)
 			{
@@ -480,7 +477,7 @@ namespace PerlRuntime
 					else if (rv.package == "PerlNET::Double")
 					{
 						if ((f & sv_flags.NOK) != 0)
-							return (double)rv.NVX;
+							return rv.NVX;
 					}
 					else if (rv.package == "PerlNET::Single")
 					{
@@ -736,7 +733,7 @@ namespace PerlRuntime
 			else if (obj is SV)
 			{
 				((SV)obj).Dispose();
-				return (decimal)ToInt32();
+				return ToInt32();
 			}
 
 			// Culture 1033 with user overrides off, so strings parse with '.' as the decimal point
@@ -793,7 +790,7 @@ namespace PerlRuntime
 		public static object ToBoolean(SV sv)
 		{
 			if (sv == null)
-				return (bool)false;
+				return false;
 
 			return sv.ToBoolean();
 		}
@@ -836,7 +833,7 @@ namespace PerlRuntime
 		public static object ToInt32(SV sv)
 		{
 			if (sv == null)
-				return (int)0;
+				return 0;
 
 			return sv.ToInt32();
 		}
@@ -854,7 +851,7 @@ namespace PerlRuntime
 			if (sv == null)
 				return (long)0;
 
-			return (long)sv.ToInt64();
+			return sv.ToInt64();
 		}
 
 		public static object ToUInt64(SV sv)
@@ -870,7 +867,7 @@ namespace PerlRuntime
 			if (sv == null)
 				return (decimal)0;
 
-			return (decimal)sv.ToDecimal();
+			return sv.ToDecimal();
 		}
 
 		public static object ToDouble(SV sv)
@@ -878,7 +875,7 @@ namespace PerlRuntime
 			if (sv == null)
 				return (double)0;
 
-			return (double)sv.ToDouble();
+			return sv.ToDouble();
 		}
 
 		public static object ToSingle(SV sv)
@@ -892,7 +889,7 @@ namespace PerlRuntime
 		public static object ToString(SV sv)
 		{
 			if (sv == null)
-				return (string)null;
+				return null;
 
 			return sv.ToString();
 		}
@@ -908,7 +905,7 @@ namespace PerlRuntime
 		public static object ToObject(SV sv)
 		{
 			if (sv == null)
-				return (object)null;
+				return null;
 
 			return sv.ToObject();
 		}
