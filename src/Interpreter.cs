@@ -689,8 +689,8 @@ using System.Text.RegularExpressions;
 				Object o = GCHandle.FromIntPtr((IntPtr)o_).Target;
 				if (o is System.Collections.ICollection)
 					return ((System.Collections.ICollection)o).Count;
-				int zero = 0;
-				return (int)(prop_fetch(o,o.GetType(),"Length",ref e,ref zero) ?? 0);
+				int rt = 0;
+				return (int)(prop_fetch(o,o.GetType(),"Length",ref e,ref rt) ?? 0);
 			} catch (Exception ex) {
 				e=(long)GCHandle.ToIntPtr(GCHandle.Alloc(ex));
 				return 0;
@@ -718,9 +718,9 @@ using System.Text.RegularExpressions;
 				SV value = newSV(v_);
 				ToObject toObject;
 				if (o is Array) {
-					Array arry = (Array)o;
-					toObject = SV.GetToObjectDelegate(arry.GetType().GetElementType());
-					arry.SetValue(toObject(value),i);
+					Array array = (Array)o;
+					toObject = SV.GetToObjectDelegate(array.GetType().GetElementType());
+					array.SetValue(toObject(value),i);
 					return;
 				}
 				PropertyInfo pi = GetIndexer(o);
